@@ -28,6 +28,8 @@ namespace ArbitrarySequenceCs_visa
                 mBlock = new double[MAX_ARBITRARY_MEMORY_SIZE];
                 
                 string strVisa = "TCPIP::192.168.0.180::5025::SOCKET";
+                // The first argument, when given, is the VISA address of the instrument.
+                if (args.Length > 0) strVisa = args[0];
                 instr = new VisaInstrument(strVisa);
                 instr.DoCommand("*CLS");
                 instr.DoCommand("*RST");

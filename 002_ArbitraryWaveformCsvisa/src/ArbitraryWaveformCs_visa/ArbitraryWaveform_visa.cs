@@ -24,6 +24,8 @@ namespace ArbitraryWaveformCs_visa
                 mBlock = new double[MAX_ARBITRARY_MEMORY_SIZE];
 
                 string strVisaAddress = "TCPIP::192.168.0.180::5025::SOCKET";
+                // The first argument, when given, is the VISA address of the instrument.
+                if (args.Length > 0) strVisaAddress = args[0];
 
                 instr = new VisaInstrument(strVisaAddress);
                 instr.DoCommand("*CLS");
