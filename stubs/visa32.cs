@@ -49,6 +49,13 @@ static class visa32
     private static Dictionary<int, Session> m_sessions = new Dictionary<int, Session>();
     private static int m_nLastHandle;
 
+    // The open socket session behind a handle, or null for the resource manager or an unknown
+    // handle.
+    private static Session SocketSession(int vi)
+    {
+        return m_sessions.TryGetValue(vi, out Session session) && session.m_socket != null ? session : null;
+    }
+
     public static int viOpenDefaultRM(out int vi)
     {
         vi = ++m_nLastHandle;
@@ -90,7 +97,8 @@ static class visa32
     public static int viWrite(int vi, byte[] byBuffer, int nCount, out int nRetCount)
     {
         nRetCount = 0;
-        if (!m_sessions.TryGetValue(vi, out Session session) || session.m_socket == null)
+        Session session = SocketSession(vi);
+        if (session == null)
             return VI_ERROR_INV_OBJECT;
         try
         {
@@ -140,7 +148,8 @@ static class visa32
     private static int ReadReply(int vi, int nMax, out byte[] byReply)
     {
         byReply = new byte[0];
-        if (!m_sessions.TryGetValue(vi, out Session session) || session.m_socket == null)
+        Session session = SocketSession(vi);
+        if (session == null)
             return VI_ERROR_INV_OBJECT;
         List<byte> reply = new List<byte>();
         int nStatus = VI_SUCCESS;
@@ -171,7 +180,8 @@ static class visa32
 
     public static int viReadSTB(int vi, ref short nStatus)
     {
-        if (!m_sessions.TryGetValue(vi, out Session session) || session.m_socket == null)
+        Session session = SocketSession(vi);
+        if (session == null)
             return VI_ERROR_INV_OBJECT;
         // Bit 16, message available, is set while reply bytes wait unread.
         nStatus = (short)(session.m_input.Count > 0 || session.m_socket.Available > 0 ? 16 : 0);
@@ -191,7 +201,8 @@ static class visa32
 
     public static int viSetAttribute(int vi, int nAttribute, int nValue)
     {
-        if (!m_sessions.TryGetValue(vi, out Session session) || session.m_socket == null)
+        Session session = SocketSession(vi);
+        if (session == null)
             return VI_ERROR_INV_OBJECT;
         session.m_attributes[nAttribute] = nValue;
         if (nAttribute == VI_ATTR_TCPIP_NODELAY)
@@ -206,7 +217,8 @@ static class visa32
 
     public static int viClear(int vi)
     {
-        if (!m_sessions.TryGetValue(vi, out Session session) || session.m_socket == null)
+        Session session = SocketSession(vi);
+        if (session == null)
             return VI_ERROR_INV_OBJECT;
         session.m_input.Clear();
         byte[] byDiscard = new byte[4096];
