@@ -11,11 +11,12 @@ public class ProgramTests
 {
     private static readonly int[] nSegmentLengths = { 384, 4096, 81920, 10240, 384, 4096, 40960, 204800 };
 
-    // Starts a built program as its users do, with standard input closed, and returns what it
-    // printed.
+    // Starts a built program as its users do, with standard input closed and a locale whose
+    // decimal mark is a comma, and returns what it printed.
     private static string Run(string strProgram, string strAddress)
     {
         ProcessStartInfo start = new ProcessStartInfo("dotnet");
+        start.Environment["LC_ALL"] = "de_DE.UTF-8";
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, strProgram + ".dll"));
         start.ArgumentList.Add(strAddress);
         start.RedirectStandardInput = true;
@@ -62,6 +63,8 @@ public class ProgramTests
             List<string> channelTexts = channel.Select(m => m.Text).ToList();
             Assert.Contains(":TRAC:MODE DUPL", channelTexts);
             Assert.Contains(":FREQ:RAST 75000000", channelTexts);
+            // Eight segments and three sequences each get their amplitude with a decimal point.
+            Assert.Equal(11, channelTexts.Count(t => t == ":VOLT:LEV:AMPL 0.5"));
             for (int n = 0; n < nSegmentLengths.Length; n++)
             {
                 int nDefine = channelTexts.IndexOf(string.Format(":TRAC:DEF {0},{1}", n + 1, nSegmentLengths[n]));

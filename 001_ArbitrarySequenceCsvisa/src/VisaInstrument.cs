@@ -17,7 +17,17 @@ class VisaInstrument
         chunk_Size_LAN = 256000;
         chunk_Size_GPIB = 30000;
         OpenResourceManager();	
-        OpenSession();
+        // A failed open or setup closes what is open before the exception reaches the caller,
+        // which has no object to Close.
+        try
+        {
+            OpenSession();
+        }
+        catch
+        {
+            Close();
+            throw;
+        }
 
     }
     
@@ -79,15 +89,14 @@ class VisaInstrument
             byte[] dataSubArray = new byte[send_Size];
             System.Buffer.BlockCopy(DataArray, offset, dataSubArray, 0, send_Size);
             nViStatus = visa32.viWrite(m_nSession, dataSubArray, send_Size, out nBytesWritten);
+            CheckVisaStatus(nViStatus);
             // Advances by the full chunk size; the last chunk may be shorter, which only moves
             // offset past iLength and ends the loop.
             offset += chunk_Size;
 
         }
-        // Only the status of the last viWrite is checked, and the return value is the byte count
-        // of that last chunk, not the total.
-        CheckVisaStatus(nViStatus);
 
+        // The return value is the byte count of the last chunk, not the total.
         return nBytesWritten;
     }
 

@@ -28,7 +28,17 @@ internal class VisaInstrument
 
         // The resource manager must be opened first because the session is opened through it.
         OpenResourceManager();
-        OpenSession();
+        // A failed open or setup closes what is open before the exception reaches the caller,
+        // which has no object to Close.
+        try
+        {
+            OpenSession();
+        }
+        catch
+        {
+            Close();
+            throw;
+        }
     }
 
     //DoCommand: Send the command and check for errors
@@ -92,11 +102,10 @@ internal class VisaInstrument
             System.Buffer.BlockCopy(DataArray, start, chunk, 0, ii);
 
             viStatus = visa32.viWrite(m_nSession, chunk, ii, out vcount);
+            CheckVisaStatus(viStatus);
 
             start += chunkSize;
         }
-        // Only the status of the final viWrite is checked.
-        CheckVisaStatus(viStatus);
         // Returns the byte count of the last chunk written, not the total.
         return vcount;
     }

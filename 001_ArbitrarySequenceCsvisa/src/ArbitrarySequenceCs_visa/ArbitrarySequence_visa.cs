@@ -163,7 +163,7 @@ namespace ArbitrarySequenceCs_visa
                             // each one before setting its levels.
                             strCommand = string.Format(":TRAC:SEL {0}", nArraySeg[nSeg1]);
                             instr.DoCommand(strCommand);
-                            strCommand = string.Format(":VOLT:LEV:AMPL {0}", 0.5);
+                            strCommand = string.Format(System.Globalization.CultureInfo.InvariantCulture, ":VOLT:LEV:AMPL {0}", 0.5);
                             instr.DoCommand(strCommand);
                             strCommand = string.Format(":VOLT:LEV:OFFS {0}", 0);
                             instr.DoCommand(strCommand);
@@ -306,7 +306,7 @@ namespace ArbitrarySequenceCs_visa
                         {
                             strCommand = string.Format(":SEQ:SEL {0}", nArraySeq[iSeq1]);
                             instr.DoCommand(strCommand);
-                            strCommand = string.Format(":VOLT:LEV:AMPL {0}", 0.5);
+                            strCommand = string.Format(System.Globalization.CultureInfo.InvariantCulture, ":VOLT:LEV:AMPL {0}", 0.5);
                             instr.DoCommand(strCommand);
                             strCommand = string.Format(":VOLT:LEV:OFFS {0}", 0);
                             instr.DoCommand(strCommand);

@@ -154,7 +154,7 @@ namespace ArbitraryWaveformCs_visa
                         strCommand = string.Format(":TRAC:SEL {0}", SegId[seg]);
                         instr.DoCommand(strCommand);
 
-                        strCommand = string.Format(":VOLT:LEV:AMPL {0}", 0.5);
+                        strCommand = string.Format(System.Globalization.CultureInfo.InvariantCulture, ":VOLT:LEV:AMPL {0}", 0.5);
                         instr.DoCommand(strCommand);
 
                         strCommand = string.Format(":VOLT:LEV:OFFS {0}", 0.0);
