@@ -46,8 +46,8 @@ namespace ArbitrarySequenceCs_visa
                 // Substring throw and ends the run in the catch below.
                 int index = strResult.ToString().IndexOf(',');
                 strTemp = strResult.ToString().Substring(index + 1);
-                index = strTemp.ToString().IndexOf(',');
-                strModel = strTemp.ToString().Substring(0, index);
+                index = strTemp.IndexOf(',');
+                strModel = strTemp.Substring(0, index);
 
                 const int ARRAY_LENGTH = 8;
                 int[] nArraySize = new int[ARRAY_LENGTH];
@@ -73,7 +73,7 @@ namespace ArbitrarySequenceCs_visa
                 nArraySize[6] = 40960;
                 nArraySize[7] = 204800;
 
-                short uiInterfaceType = instr.getInterfaceType();
+                short sInterfaceType = instr.getInterfaceType();
                 int nChannelNo; 
                 double dSampleRate;
                 
@@ -132,9 +132,9 @@ namespace ArbitrarySequenceCs_visa
                             strCommand = string.Format(":TRAC:SEL {0}", n + 1);
                             instr.DoCommand(strCommand);
                             //On GPIB, wait until all pending operations are completed (STB) before sending the data block
-                            if (uiInterfaceType == 1)
+                            if (sInterfaceType == visa32.VI_INTF_GPIB)
                             {
-                                strCommand = string.Format("*OPC?");
+                                strCommand = "*OPC?";
                                 instr.VisaSendQueryWithSTB(strCommand);
                             }
                             // The block header length must match block.Length, which is nSize*2
@@ -349,9 +349,8 @@ namespace ArbitrarySequenceCs_visa
                         }
                     }
                     // Every DoCommand has already drained the error queue, so this reply is
-                    // normally "0,No error"; strCommand is built but only strResult is printed.
+                    // normally "0,No error".
                     strResult = instr.DoQueryString(":SYST:ERR?");
-                    strCommand = string.Format("ErrorQuery:{0}", strResult);
 
                     Console.WriteLine(strResult);
                 }
@@ -388,10 +387,10 @@ namespace ArbitrarySequenceCs_visa
         //'dStartPhase degrees.
         private static double[] calculateSinusoidWaveform(long lPoints, double dCycles, double dStartPhase)
         {
-            double rStartPhase = (double)(dStartPhase * System.Math.PI / 180.0);//converting deg to rad
+            double rStartPhase = dStartPhase * System.Math.PI / 180.0;//converting deg to rad
             // Radians advanced per point, 2*pi*dCycles/lPoints; with 4096 points and 2 cycles,
             // each step is about 0.00307 rad.
-            double rFreq = (double)(1.0 / lPoints * System.Math.PI * 2.0 * dCycles);
+            double rFreq = 1.0 / lPoints * System.Math.PI * 2.0 * dCycles;
             for (long i = 0; i < lPoints; i++)
             {
                 // Writes into the shared mBlock and returns that buffer, so the result is only
