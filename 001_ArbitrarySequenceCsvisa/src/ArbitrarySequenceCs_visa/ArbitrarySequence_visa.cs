@@ -410,27 +410,27 @@ namespace ArbitrarySequenceCs_visa
         byte[] arr = new byte[size * 2];
          // Two scales: 14-bit, 0..16383 centred at 8192, for the listed models, and 12-bit,
          // 0..4095 centred at 2048, for all others.
-         double wfmmax_BIP14 = 2047f;
-        long bip14Offset = 2048L;
+         double wfmmax12Bit = 2047.0;
+        long DACoffset12Bit = 2048L;
         long delta;      
         long wfmoffset;
         long i;
-        double wfmmax = 8191f;
+        double wfmmax = 8191.0;
         long DACoffset = 8192L;
-        double wfmmax_BIP15 = 2047f;
-        long bip15Offset = 2048L;
+        double wfmmaxModel = 2047.0;
+        long DACoffsetModel = 2048L;
             
           // A model missing from this list silently gets the 12-bit scale; a new model with a
           // 14-bit DAC has to be added here.
           if ((strModel=="WX2181B" || strModel=="WX2182B" || strModel=="WX1281B" || strModel=="WX1282B" || strModel=="WS8351" || strModel=="WS8352" || strModel=="WX2181BD" || strModel=="WX2182BD" || strModel=="WX1281BD" || strModel=="WX1282BD" ) || (strModel=="WX2184" || strModel== "WX1284" || strModel=="WX2181C" || strModel=="WX2182C" || strModel=="WX1281C" || strModel=="WX1282C" || strModel=="WX2184C" || strModel== "WX1284C"))
             { 
-                wfmmax_BIP15 = wfmmax;
-                bip15Offset =  DACoffset;            
+                wfmmaxModel = wfmmax;
+                DACoffsetModel =  DACoffset;            
             }
             else
             {
-                wfmmax_BIP15 = wfmmax_BIP14;
-                bip15Offset =  bip14Offset;
+                wfmmaxModel = wfmmax12Bit;
+                DACoffsetModel =  DACoffset12Bit;
             }
 
         for (i = 0, x = 0; i < size && x < size * 2; x = x + 2, i++)
@@ -438,9 +438,9 @@ namespace ArbitrarySequenceCs_visa
             dv = data[i];
             // The cast truncates toward zero; with the 14-bit scale, +1.0 gives 8192+8191=16383
             // and -1.0 gives 8192-8191=1, so code 0 is never produced.
-            delta = (long)(wfmmax_BIP15 * dv);
+            delta = (long)(wfmmaxModel * dv);
         
-            wfmoffset = bip15Offset + delta;
+            wfmoffset = DACoffsetModel + delta;
             
             // Each sample is two bytes, low byte first, then the high byte.
             arr[x] = (byte)(wfmoffset & 0xFF);
