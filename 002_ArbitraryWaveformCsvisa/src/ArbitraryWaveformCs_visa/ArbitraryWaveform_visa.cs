@@ -47,15 +47,12 @@ namespace ArbitraryWaveformCs_visa
                 // "Maker,WX2184C,serial,fw" the result is "WX2184C". If a comma is missing,
                 // IndexOf returns -1 and Substring throws, which the catch reports.
                 ind = strResult.ToString().IndexOf(',');
-                strModel = (strResult.ToString()).Substring(ind + 1);
-                ind = strModel.ToString().IndexOf(',');
-                strModel = (strModel.ToString()).Substring(0, ind);
+                strModel = strResult.ToString().Substring(ind + 1);
+                ind = strModel.IndexOf(',');
+                strModel = strModel.Substring(0, ind);
                 int nChannelCount;
-                double nSampleRate;
+                double dSampleRate;
 
-                // nSize is used only for its length (8) as the segment count, so it must stay the
-                // same length as nSegmentSize and SegId.
-                int[] nSize = new int[8];
                 int[] nSegmentSize = new int[8];
                 // Segment lengths in samples. Each one is converted to twice as many bytes, for
                 // example 204800 samples become 409600 bytes.
@@ -75,17 +72,17 @@ namespace ArbitraryWaveformCs_visa
                 if (strModel == "WX2184" || strModel == "WX1284" || strModel == "WX2184C" || strModel == "WX1284C") //4ch box
                 {
                     nChannelCount = 4;
-                    nSampleRate = 7.5e7;
+                    dSampleRate = 7.5e7;
                 }
                 else //2ch box
                 {
 
                     nChannelCount = 2;
-                    nSampleRate = 1e7;
+                    dSampleRate = 1e7;
                 }
 
                 long ch;
-                long ii;
+                long chNumber;
                 long seg;
                 long seglen;
                 long[] SegId = new long[8];
@@ -94,14 +91,14 @@ namespace ArbitraryWaveformCs_visa
                 for (ch = 0; ch < nChannelCount; ch += (strModel == "WX2184" || strModel == "WX1284" || strModel == "WX2184C" || strModel == "WX1284C") ? 2 : 1) //4ch box
                 {
 
-                    ii = ch + 1;
-                    strCommand = string.Format(":INST:SEL {0}", ii);
+                    chNumber = ch + 1;
+                    strCommand = string.Format(":INST:SEL {0}", chNumber);
                     instr.DoCommand(strCommand);
 
                     // USER mode and the sample clock are set per selected channel before any
                     // segment is defined on it.
                     instr.DoCommand(":FUNC:MODE USER");
-                    strCommand = string.Format(":FREQ:RAST {0}", nSampleRate);
+                    strCommand = string.Format(":FREQ:RAST {0}", dSampleRate);
                     instr.DoCommand(strCommand);
 
                     instr.DoCommand(":OUTP ON");
@@ -110,7 +107,7 @@ namespace ArbitraryWaveformCs_visa
                     if (strModel == "WX2184" || strModel == "WX1284" || strModel == "WX2184C" || strModel == "WX1284C") //4ch box
                         instr.DoCommand(":TRAC:MODE DUPL");
 
-                    for (seg = 0; seg < nSize.Length; seg++)
+                    for (seg = 0; seg < nSegmentSize.Length; seg++)
                     {
                         seglen = nSegmentSize[seg];
 
@@ -137,7 +134,7 @@ namespace ArbitraryWaveformCs_visa
                         // data is 768 bytes, so the header becomes "#3768".
                         instr.DoCommandIEEEBlock(":TRAC:DATA #", data);
                         SegId[seg] = seg + 1;
-                        strCommand = string.Format("Download wave for channel {0}, segment {1}\n", ii, SegId[seg]);
+                        strCommand = string.Format("Download wave for channel {0}, segment {1}\n", chNumber, SegId[seg]);
                         Console.WriteLine(strCommand);
 
                         // The converted byte arrays can reach several hundred kilobytes per
@@ -166,7 +163,6 @@ namespace ArbitraryWaveformCs_visa
                 // Only one error entry is read here. Per-command errors have already been drained
                 // by DoCommand.
                 strResult = instr.DoQueryString(":SYST:ERR?");
-                strCommand = string.Format("ErrorQuery:{0}", strResult);
                 Console.WriteLine(strResult);
 
             }
@@ -193,15 +189,15 @@ namespace ArbitraryWaveformCs_visa
             double dDeltaT;
             double dStartPhaseRad;
 
-            dStartPhaseRad = ((double)dStartPhase) * Math.PI / 180;
+            dStartPhaseRad = dStartPhase * Math.PI / 180;
 
             // Phase step per sample is 2*pi*cycles/points. For 384 points and 1 cycle it is about
             // 0.01636 rad, so the last sample lands just before a full cycle.
-            dDeltaT = (double)(1.0 / lPoints * Math.PI * 2.0 * dCycles);
+            dDeltaT = 1.0 / lPoints * Math.PI * 2.0 * dCycles;
 
             for (long i = 0; i < lPoints; i++)
             {
-                mBlock[i] = Math.Sin((double)(dDeltaT * i) + dStartPhaseRad);
+                mBlock[i] = Math.Sin(dDeltaT * i + dStartPhaseRad);
             }
             return mBlock;
         }
@@ -215,10 +211,10 @@ namespace ArbitraryWaveformCs_visa
             long ii;
             double dValue;
 
-            double DAC_AMP1;
+            double DAC_AMP_MODEL;
 
-            long DAC_OFFS1;
-            long DAC_OFFS2 = 2048;
+            long DAC_OFFS_MODEL;
+            long DAC_OFFS = 2048;
 
             double DAC_AMP_2182C = 8191.0;
             long DAC_OFFS_2182C = 8192;
@@ -227,13 +223,13 @@ namespace ArbitraryWaveformCs_visa
             // All other models use the 12-bit scale: 1.0 maps to 4095 and -1.0 maps to 1.
             if (strModel == "WX2181B" || strModel == "WX2182B" || strModel == "WX1281B" || strModel == "WX1282B" || strModel == "WS8351" || strModel == "WS8352" || strModel == "WX2181BD" || strModel == "WX2182BD" || strModel == "WX1281BD" || strModel == "WX1282BD" || strModel == "WX2184" || strModel == "WX1284" || strModel == "WX2182C" || strModel == "WX2181C" || strModel == "WX1281C" || strModel == "WX1282C" || strModel == "WX2184C" || strModel == "WX1284C")
             {
-                DAC_AMP1 = DAC_AMP_2182C;
-                DAC_OFFS1 = DAC_OFFS_2182C;
+                DAC_AMP_MODEL = DAC_AMP_2182C;
+                DAC_OFFS_MODEL = DAC_OFFS_2182C;
             }
             else
             {
-                DAC_AMP1 = DAC_AMP;
-                DAC_OFFS1 = DAC_OFFS2;
+                DAC_AMP_MODEL = DAC_AMP;
+                DAC_OFFS_MODEL = DAC_OFFS;
             }
 
             // Two bytes per sample. Only the first size entries of data are read.
@@ -243,7 +239,7 @@ namespace ArbitraryWaveformCs_visa
             {
                 dValue = data[nPointIndex];
 
-                long iDACValue = DAC_OFFS1 + (long)(DAC_AMP1 * (dValue));
+                long iDACValue = DAC_OFFS_MODEL + (long)(DAC_AMP_MODEL * (dValue));
 
                 //LSB - little endian
                 output[ii] = (byte)(iDACValue & 0xFF);
