@@ -59,14 +59,14 @@ class VisaInstrument
 
         int iLength = DataArray.Length;
         strLength = strLength + iLength;
-        int strSize = strLength.Length;
+        int nDigitCount = strLength.Length;
         // Builds the definite-length block header as "#", the digit count and the byte count;
         // 409600 bytes give "#6409600".
-        string strCommand2 = string.Format("{0}{1}{2}", strCommand, strSize, strLength);
+        string strHeader = string.Format("{0}{1}{2}", strCommand, nDigitCount, strLength);
       
         // The header goes out without a trailing newline, so the raw bytes that follow belong to
         // the same message.
-        nViStatus = visa32.viPrintf(m_nSession, strCommand2);
+        nViStatus = visa32.viPrintf(m_nSession, strHeader);
         CheckVisaStatus(nViStatus);
         int offset = 0;
 
@@ -104,9 +104,7 @@ class VisaInstrument
     public  System.Text.StringBuilder DoQueryString(string strQuery)
     {
         VisaSendCommandOrQuery(strQuery);
-        System.Text.StringBuilder strResult = new System.Text.StringBuilder(1000);
-        // The preallocated builder is replaced by the one VisaGetResultString returns.
-        strResult  = VisaGetResultString();
+        System.Text.StringBuilder strResult = VisaGetResultString();
 
         CheckForInstrumentErrors(strQuery);
         return strResult;
@@ -141,7 +139,7 @@ class VisaInstrument
         int bytesWritten;
         int byteCount;
         string  commandPlusNewLine = string.Format("{0}\n", strCommand);
-        int VisaTimeout = 0;
+        int numOfTries = 0;
         byte[] byteData;
         short statusByte = 0;
 
@@ -163,10 +161,10 @@ class VisaInstrument
             // *OPC?.
             if ((statusByte & 16) == 16)
             {
-                break; ;
+                break;
             }
         }
-        while (VisaTimeout++ < 20000);
+        while (numOfTries++ < 20000);
 
         // Reads the *OPC? reply into byteData to clear it from output, limited to the command's
         // length.
@@ -178,7 +176,7 @@ class VisaInstrument
 
     private void CheckForInstrumentErrors(string strCommand)
     {
-        System.Text.StringBuilder strResult = new System.Text.StringBuilder(1000);
+        System.Text.StringBuilder strResult;
         bool FirstError = true;
 
         do
@@ -226,7 +224,6 @@ class VisaInstrument
 	    // for the next read.
 	    const Int32 nMaxResultStringLength = 256;
 	    System.Text.StringBuilder sbResult = new System.Text.StringBuilder(nMaxResultStringLength);
-  		string result, strTrim;
 		
 		int nViStatus = visa32.viScanf(
 				m_nSession, 
@@ -234,11 +231,9 @@ class VisaInstrument
 				sbResult);
                 
 		CheckVisaStatus(nViStatus);
-        result = sbResult.ToString();
         // Drops the trailing newline and spaces so the reply matches exact strings such as "0,No
         // error".
-        strTrim = result.Trim();
-        sbResult = new System.Text.StringBuilder(strTrim);
+        sbResult = new System.Text.StringBuilder(sbResult.ToString().Trim());
 
 
 		return sbResult;
@@ -286,7 +281,7 @@ class VisaInstrument
     
     private void OpenSession()
     {
-        Int32 nStatus = visa32.viOpen(m_nResourceManager, m_strVisaAddress, 0, 0, out m_nSession);
+        Int32 nStatus = visa32.viOpen(m_nResourceManager, m_strVisaAddress, visa32.VI_NULL, visa32.VI_NULL, out m_nSession);
 
         if (nStatus < 0)
             throw new ApplicationException("Failed to open Session");

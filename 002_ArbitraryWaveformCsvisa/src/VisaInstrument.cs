@@ -67,9 +67,9 @@ internal class VisaInstrument
         // The block header is '#', then the digit count of the byte count, then the byte count,
         // then the raw bytes. For 409600 bytes it is "#6409600".
         strNumBytes = strNumBytes + count;
-        int numberOfNumberOfDataDigits = strNumBytes.Length;
+        int nDigitCount = strNumBytes.Length;
 
-        strWriteBuffer = string.Format("{0}{1}{2}", strCommand, numberOfNumberOfDataDigits, strNumBytes);
+        strWriteBuffer = string.Format("{0}{1}{2}", strCommand, nDigitCount, strNumBytes);
         // No newline is added, so the header and the following raw bytes form a single message.
         int viStatus = visa32.viPrintf(m_nSession, strWriteBuffer);
         CheckVisaStatus(viStatus);
@@ -90,18 +90,18 @@ internal class VisaInstrument
             chunkSize = chunk_Size_LAN;
         }
 
-        int ii = 0;
+        int sendSize = 0;
         while (start < count)
         {
             // The last chunk is shortened to what remains. For 409600 bytes with 256000-byte
             // chunks, the writes are 256000 and then 153600.
-            ii = Math.Min(chunkSize, count - start);
+            sendSize = Math.Min(chunkSize, count - start);
 
-            byte[] chunk = new byte[ii];
+            byte[] chunk = new byte[sendSize];
 
-            System.Buffer.BlockCopy(DataArray, start, chunk, 0, ii);
+            System.Buffer.BlockCopy(DataArray, start, chunk, 0, sendSize);
 
-            viStatus = visa32.viWrite(m_nSession, chunk, ii, out vcount);
+            viStatus = visa32.viWrite(m_nSession, chunk, sendSize, out vcount);
             CheckVisaStatus(viStatus);
 
             start += chunkSize;
@@ -114,8 +114,7 @@ internal class VisaInstrument
     public StringBuilder DoQueryString(string strQuery)
     {
         VisaSendCommandOrQuery(strQuery);
-        StringBuilder strResult = new StringBuilder(1000);
-        strResult = VisaGetResultString();
+        StringBuilder strResult = VisaGetResultString();
         CheckForInstrumentErrors(strQuery);
         return strResult;
     }
@@ -142,31 +141,31 @@ internal class VisaInstrument
     {
         int retCount, numSend;
         string strWriteBuffer = string.Format("{0}\n", strCommand);
-        int i, j;
+        int viStatus, readCount;
         int numOfTries = 0;
-        byte[] strWriteBuffer2;
+        byte[] byteData;
         short stb = 0;
         System.Text.UTF8Encoding enc = new System.Text.UTF8Encoding();
 
-        strWriteBuffer2 = enc.GetBytes(strWriteBuffer); //string as ascii bytes
-        numSend = System.Buffer.ByteLength(strWriteBuffer2); //astring = {1,2,3,4}, dataCount = 4
+        byteData = enc.GetBytes(strWriteBuffer); //string as ascii bytes
+        numSend = System.Buffer.ByteLength(byteData);
 
-        i = visa32.viWrite(m_nSession, strWriteBuffer2, numSend, out retCount); //SEND DATA
+        viStatus = visa32.viWrite(m_nSession, byteData, numSend, out retCount); //SEND DATA
 
-        CheckVisaStatus(i);
+        CheckVisaStatus(viStatus);
 
         // Polls the status byte until bit 4 (value 16, message available) is set, with up to about
         // 20000 tries, and then reads the reply.
         do
         {
-            i = visa32.viReadSTB(m_nSession, ref stb);
+            viStatus = visa32.viReadSTB(m_nSession, ref stb);
             if ((stb & 16) == 16) //MAV bit
                 break;
         } while (numOfTries++ < 20000);
 
         // The reply is read back into the send buffer, so at most numSend bytes are taken.
-        i = visa32.viRead(m_nSession, strWriteBuffer2, numSend, out j); //RECEIVE DATA
-        CheckVisaStatus(i);
+        viStatus = visa32.viRead(m_nSession, byteData, numSend, out readCount); //RECEIVE DATA
+        CheckVisaStatus(viStatus);
 
     }
 
@@ -174,7 +173,7 @@ internal class VisaInstrument
     //                          and print them to the console.
     private void CheckForInstrumentErrors(string strCommand)
     {
-        StringBuilder strErrors = new StringBuilder(1000);
+        StringBuilder strErrors;
         bool first = true;
 
         // Keeps reading :SYST:ERR? until a "No error" entry comes back, which empties the queue.
@@ -222,12 +221,8 @@ internal class VisaInstrument
 
         //Our viStatus returns an unsigned int that contains the number of chars in the 'result' StringBuilder.
         //BUT, using result.Length is 1 character too long (usually the last char will be a Line Feed  or Carriage Return).
-        //The following lines of code remedy the problem.
-        string temp1;
-        string temp2;
-        temp1 = result.ToString();
-        temp2 = temp1.Trim(); //get rid of LF char
-        result = new StringBuilder(temp2);
+        //The following line of code remedies the problem.
+        result = new StringBuilder(result.ToString().Trim()); //get rid of LF char
         return result;
     }
 
